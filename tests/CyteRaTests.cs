@@ -34,6 +34,9 @@ public class CyteRaTests : IDisposable
 
     public void Dispose()
     {
+        // A window that a test left open, even one that failed, is closed, so the next test finds its own.
+        foreach (CyteRa form in Application.OpenForms.OfType<CyteRa>().ToArray())
+            form.Invoke((MethodInvoker)form.Close);
         server.Kill();
         server.WaitForExit();
         Directory.Delete(served, true);
@@ -41,9 +44,9 @@ public class CyteRaTests : IDisposable
 
     // Runs the patcher as its Main does, on a thread of its own, and returns the window once the
     // update has ended and its status line shows.
-    static CyteRa StartPatcher(out Thread ui)
+    static CyteRa StartPatcher()
     {
-        ui = new Thread(CyteRa.Main);
+        Thread ui = new Thread(CyteRa.Main);
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
         for (int i = 0; i < 300; i++)
@@ -68,26 +71,20 @@ public class CyteRaTests : IDisposable
     [Fact]
     public void UpdateRejectsTheManifestOfAServerWithoutThePublishersKey()
     {
-        Thread ui;
-        CyteRa form = StartPatcher(out ui);
+        CyteRa form = StartPatcher();
         Assert.Equal("Hiba: A letöltött fájllista nem hiteles. A játék nem frissül.\r\nPróbáld újra később.", Status(form));
         Assert.False((bool)form.Invoke((Func<bool>)(() => PlayButton(form).Enabled)));
         Assert.False(File.Exists(Path.Combine(GameDir, ".patchstate")));
-        form.Invoke((MethodInvoker)form.Close);
-        Assert.True(ui.Join(10000));
     }
 
     [Fact]
     public void SafeLocalPathKeepsPathsInsideTheGameFolder()
     {
-        Thread ui;
-        CyteRa form = StartPatcher(out ui);
+        CyteRa form = StartPatcher();
         MethodInfo safeLocalPath = typeof(CyteRa).GetMethod("SafeLocalPath", BindingFlags.NonPublic | BindingFlags.Instance);
         Assert.Null(safeLocalPath.Invoke(form, new object[] { "../x.dll" }));
         Assert.Null(safeLocalPath.Invoke(form, new object[] { "../MuS6Game2/x.dll" }));
         Assert.Equal(Path.Combine(GameDir, "data", "a.bmd"), safeLocalPath.Invoke(form, new object[] { "data/a.bmd" }));
-        form.Invoke((MethodInvoker)form.Close);
-        Assert.True(ui.Join(10000));
     }
 
     [Fact]
@@ -109,15 +106,15 @@ public class CyteRaTests : IDisposable
     {
         Directory.CreateDirectory(GameDir);
         File.Copy(Path.Combine(BaseDir, "Main.exe"), Path.Combine(GameDir, "Main.exe"));
-        Thread ui;
-        CyteRa form = StartPatcher(out ui);
+        CyteRa form = StartPatcher();
         // The stand-in's manifest fails the signature check, so the test begins behind it.
         form.Invoke((MethodInvoker)delegate
         {
             PlayButton(form).Enabled = true;
             PlayButton(form).PerformClick();
         });
-        Assert.True(ui.Join(10000));
+        for (int i = 0; i < 100 && !form.IsDisposed; i++) Thread.Sleep(100);
+        Assert.True(form.IsDisposed);
         string connect = Path.Combine(GameDir, "connect.txt");
         for (int i = 0; i < 100 && !File.Exists(connect); i++) Thread.Sleep(100);
         Assert.Equal("connect /u127.0.0.1 /p44406", File.ReadAllText(connect));

@@ -19,11 +19,12 @@ static class PatchServer
         List<Dictionary<string, object>> files = new List<Dictionary<string, object>>();
         foreach (string path in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
         {
+            byte[] data = File.ReadAllBytes(path);
             Dictionary<string, object> entry = new Dictionary<string, object>();
             entry["p"] = path.Substring(root.Length).Replace(Path.DirectorySeparatorChar, '/');
-            entry["s"] = new FileInfo(path).Length;
+            entry["s"] = data.Length;
             using (SHA256 sha = SHA256.Create())
-                entry["h"] = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path))).Replace("-", string.Empty).ToLowerInvariant();
+                entry["h"] = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", string.Empty).ToLowerInvariant();
             files.Add(entry);
         }
         Dictionary<string, object> manifest = new Dictionary<string, object>();
