@@ -149,14 +149,14 @@ public class CyteRa : Form
             // a szerver fájllistájában nem szereplő .dll/.exe/.asi fájlok törlése
             foreach (string path in Directory.GetFiles(gameDir, "*.*", SearchOption.AllDirectories))
             {
-                string rel = Path.GetExtension(path).ToLowerInvariant();
+                string ext = Path.GetExtension(path).ToLowerInvariant();
                 // The relative name is cut after the full game path plus its separator, so
                 // "MuS6Game\sub\a.dll" becomes "sub\a.dll" and matches the manifest entries, which
                 // were converted to backslashes above and are compared case-insensitively.
                 string relName = path.Substring(Path.GetFullPath(gameDir).Length).TrimStart(Path.DirectorySeparatorChar);
                 // Only .dll, .exe and .asi files that the manifest does not list are deleted;
                 // every other unlisted file is left in place.
-                if ((rel == ".dll" || rel == ".exe" || rel == ".asi")
+                if ((ext == ".dll" || ext == ".exe" || ext == ".asi")
                     && !keep.Contains(relName))
                 {
                     File.Delete(path);
