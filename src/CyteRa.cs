@@ -141,9 +141,8 @@ public class CyteRa : Form
             File.WriteAllText(issueMarker, issued.ToString());
 
             HashSet<string> keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (object o in files)
+            foreach (Dictionary<string, object> e in files)
             {
-                Dictionary<string, object> e = (Dictionary<string, object>)o;
                 keep.Add(((string)e["p"]).Replace('/', Path.DirectorySeparatorChar));
             }
             // a szerver fájllistájában nem szereplő .dll/.exe/.asi fájlok törlése
@@ -171,9 +170,8 @@ public class CyteRa : Form
             List<Dictionary<string, object>> missing = new List<Dictionary<string, object>>();
             long totalBytes = 0;
             int checkCounter = 0;
-            foreach (object o in files)
+            foreach (Dictionary<string, object> e in files)
             {
-                Dictionary<string, object> e = (Dictionary<string, object>)o;
                 string rel = (string)e["p"];
                 long size = Convert.ToInt64(e["s"]);
                 string hash = (string)e["h"];
