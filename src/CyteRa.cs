@@ -380,11 +380,10 @@ public class CyteRa : Form
         try
         {
             string player = Path.Combine(gameDir, "Main.exe");
-            IPAddress directIp;
+            IPAddress serverIp;
             // A literal IP is used as is. Otherwise the first IPv4 address from DNS is taken,
             // because the client receives the address as "/u" plus the dotted form.
-            IPAddress serverIp = IPAddress.TryParse(host, out directIp) ? directIp : null;
-            if (serverIp == null)
+            if (!IPAddress.TryParse(host, out serverIp))
                 foreach (IPAddress address in Dns.GetHostAddresses(host))
                     if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) { serverIp = address; break; }
             if (serverIp == null)
